@@ -49,7 +49,7 @@ internal sealed class FenetreConnexion : Form
             // Subscribed before Navigate so the first completed navigation is not missed. The
             // handler runs for every navigation, including redirects.
             vue.CoreWebView2.NavigationCompleted += async (_, _) => await VerifierFinAsync();
-            vue.CoreWebView2.Navigate("https://portail.example/api/oauth/auth/microsoft");
+            vue.CoreWebView2.Navigate(Envoyeur.Portail + "/api/oauth/auth/microsoft");
             attente.Visible = false;
         }
         catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
@@ -74,13 +74,13 @@ internal sealed class FenetreConnexion : Form
         var source = vue.Source;
         if (source is null) return;
         // Only pages on the portal host count. Microsoft sign-in pages are skipped.
-        var hote = new Uri("https://portail.example").Host;
+        var hote = new Uri(Envoyeur.Portail).Host;
         if (!source.Host.Equals(hote, StringComparison.OrdinalIgnoreCase)) return;
         // /api/oauth pages are skipped even on the portal host.
         if (source.AbsolutePath.StartsWith("/api/oauth", StringComparison.OrdinalIgnoreCase)) return;
 
         // Cookies posés par le portail pour ce domaine.
-        var cookies = await vue.CoreWebView2.CookieManager.GetCookiesAsync("https://portail.example/api/auth/token");
+        var cookies = await vue.CoreWebView2.CookieManager.GetCookiesAsync(Envoyeur.Portail + "/api/auth/token");
         // Cookies are read for the token URL, so those scoped to /api/auth/token are included.
         var access = cookies.FirstOrDefault(c => c.Name == "access_token")?.Value;
         var refresh = cookies.FirstOrDefault(c => c.Name == "refresh_token")?.Value;

@@ -1,0 +1,64 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+
+namespace SelroVel.Tests;
+
+public class DemarrageTests
+{
+    [Fact]
+    public void UnLienDonneAuDemarrageOuvreLeModeDepot()
+    {
+        const string lien = "https://transfert.draletia-ia.example/upload/abc";
+        _ = Banc.Portail;
+        Banc.Ui(() =>
+        {
+            using var f = new FenetrePrincipale(lien);
+            Assert.Equal(lien, Banc.Champ<TextBox>(f, "champLien").Text);
+            Assert.Equal("Utiliser mon compte", Banc.Champ<LinkLabel>(f, "lienMode").Text);
+        });
+    }
+
+    [Fact]
+    public void LaDemoFinitSurLeResultatEtCopierCopieLeLien()
+    {
+        _ = Banc.Portail;
+        Banc.Ui(() =>
+        {
+            using var f = new FenetrePrincipale(null);
+            f.LancerDemo();
+            f.Show();
+            Banc.Attendre(() => Banc.Champ<Label>(f, "etape").Text == "C'est envoyé !");
+            Assert.Equal(6, Banc.Champ<Panel>(f, "panneauResultat").Controls.OfType<Button>().Count());
+            Banc.Champ<Button>(f, "btCopier").PerformClick();
+            Assert.Equal("https://transfert.draletia-ia.example/s/k7QxP2mWd9Lr4e", Clipboard.GetText());
+        });
+    }
+
+    [Fact]
+    public void ChoisirCompteLesFichiersSansSuivreLesLiens()
+    {
+        string plans = Banc.Plans();
+        // Un lien vers le dossier parent ferait boucler le parcours s'il était suivi.
+        Process.Start("ln", $"-s \"{Path.GetDirectoryName(plans)}\" \"{Path.Combine(plans, "sous", "boucle")}\"")!.WaitForExit();
+        Banc.Ui(() =>
+        {
+            using var f = new FenetrePrincipale(null);
+            typeof(FenetrePrincipale).GetMethod("Choisir", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(f, [new List<string> { plans }]);
+            var info = Banc.Champ<Label>(f, "infoSelection");
+            Banc.Attendre(() => info.Text != "Comptage…");
+            Assert.Equal("Plans  ·  3 fichier(s)  ·  900 o", info.Text);
+        });
+    }
+
+    [Fact]
+    public void LesTaillesEtLesDureesSEcriventEnFrancais()
+    {
+        Assert.Equal("18,6 Go", Format.Taille(18_600_000_000));
+        Assert.Equal("84 Mo", Format.Taille(84_000_000));
+        Assert.Equal("999 o", Format.Taille(999));
+        Assert.Equal("4 min", Format.Duree(240));
+        Assert.Equal("2 h 05", Format.Duree(7500));
+    }
+}
