@@ -54,7 +54,7 @@ public sealed class Envoyeur
     {
         using var reponse = await AppelerAsync(session, () => Poster("/api/uploadLinks", new { expiration }), ct);
         using var doc = await LireAsync(reponse, ct);
-        return Lien(doc.RootElement, null) with { Expiration = expiration };
+        return Lien(doc.RootElement, null);
     }
 
     /// Envoie les fichiers et dossiers choisis, avec le compte (lien.Session) ou avec un lien de

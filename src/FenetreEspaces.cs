@@ -59,13 +59,7 @@ internal sealed class FenetreEspaces : Form
         choixExpiration.SelectedIndex = 1;
         choixExpiration.SetBounds(162, 363, 110, 26);
         Controls.Add(choixExpiration);
-        btCreer.Text = "Créer et copier le lien";
-        btCreer.FlatStyle = FlatStyle.Flat;
-        btCreer.Cursor = Cursors.Hand;
-        btCreer.BackColor = Charte.Bleu;
-        btCreer.ForeColor = Color.White;
-        btCreer.FlatAppearance.BorderSize = 0;
-        btCreer.Font = Charte.Police(10F, FontStyle.Bold);
+        FenetrePrincipale.Bouton(btCreer, "Créer et copier le lien", true);
         btCreer.SetBounds(480, 358, 200, 34);
         btCreer.Click += async (_, _) => await CreerAsync();
         Controls.Add(btCreer);

@@ -43,13 +43,7 @@ internal sealed class FenetreHistorique : Form
         liste.SelectedIndexChanged += (_, _) => btCopier.Enabled = liste.SelectedItems.Count > 0;
         Controls.Add(liste);
 
-        btCopier.Text = "Copier le lien";
-        btCopier.FlatStyle = FlatStyle.Flat;
-        btCopier.Cursor = Cursors.Hand;
-        btCopier.BackColor = Charte.Bleu;
-        btCopier.ForeColor = Color.White;
-        btCopier.FlatAppearance.BorderSize = 0;
-        btCopier.Font = Charte.Police(10F, FontStyle.Bold);
+        FenetrePrincipale.Bouton(btCopier, "Copier le lien", true);
         btCopier.SetBounds(500, 370, 160, 34);
         btCopier.Enabled = false;
         btCopier.Click += (_, _) => Copier();

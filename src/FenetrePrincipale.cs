@@ -341,7 +341,7 @@ public sealed class FenetrePrincipale : Form
         Controls.Add(new Label { Text = texte, Bounds = new Rectangle(46, y, 620, 20), Font = Charte.Police(9F), ForeColor = Charte.Gris });
     }
 
-    private static void Bouton(Button b, string texte, bool principal)
+    internal static void Bouton(Button b, string texte, bool principal)
     {
         b.Text = texte;
         b.FlatStyle = FlatStyle.Flat;

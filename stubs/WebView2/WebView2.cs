@@ -19,13 +19,11 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; } = "";
-
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
         {
             // Comme le vrai runtime, le dossier du profil est créé à l'ouverture.
             if (!string.IsNullOrEmpty(userDataFolder)) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder ?? "" });
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
@@ -35,10 +33,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool IsStatusBarEnabled { get; set; } = true;
     }
 
-    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
-    {
-        public bool IsSuccess { get; internal set; }
-    }
+    public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs;
 
     public sealed class CoreWebView2Cookie
     {
@@ -72,7 +67,6 @@ namespace Microsoft.Web.WebView2.Core
         public async void Navigate(string uri)
         {
             // Appelé depuis le fil de l'interface : la suite y revient, l'événement aussi.
-            var fin = new CoreWebView2NavigationCompletedEventArgs();
             var page = new Uri(uri);
             try
             {
@@ -94,13 +88,12 @@ namespace Microsoft.Web.WebView2.Core
                         page = new Uri(page, suite);
                         continue;
                     }
-                    fin.IsSuccess = reponse.IsSuccessStatusCode;
                     break;
                 }
             }
             catch (HttpRequestException) { }
             arrivee(page);
-            NavigationCompleted?.Invoke(this, fin);
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs());
         }
     }
 }

@@ -89,7 +89,7 @@ namespace System.Windows.Media
 
     public abstract class Freezable { public void Freeze() { } }
     public abstract class Brush : Freezable { }
-    public sealed class SolidColorBrush(Color color) : Brush { public Color Color { get; } = color; }
+    public sealed class SolidColorBrush(Color color) : Brush { }
     public sealed class LinearGradientBrush(Color startColor, Color endColor, double angle) : Brush { }
     public sealed class RadialGradientBrush(Color startColor, Color endColor) : Brush { }
 

@@ -84,4 +84,16 @@ public class EnvoiTests
         var e = await Assert.ThrowsAsync<ErreurEnvoi>(() => envoyeur.EnvoyerAsync(lien, [Banc.Plans()], "", Rien, journal, default));
         Assert.Equal("La sélection pèse 900 o, plus que la limite de 500 o.", e.Message);
     }
+
+    [Fact]
+    public async Task UnPortailInjoignableDonneUneErreurLisibleEtJournalisee()
+    {
+        Environment.SetEnvironmentVariable("DRALETIA_PORTAIL", "http://localhost:1");
+        var horsLigne = new Envoyeur();
+        Environment.SetEnvironmentVariable("DRALETIA_PORTAIL", Banc.Portail.Adresse);
+        var lien = new LienDepot("jeton", 10_000, DateTime.Now.AddDays(7), null, null);
+        var e = await Assert.ThrowsAsync<ErreurEnvoi>(() => horsLigne.EnvoyerAsync(lien, [Banc.Plans()], "", Rien, journal, default));
+        Assert.StartsWith("Le portail ne répond pas", e.Message);
+        Assert.Contains("Erreur", File.ReadAllText(journal));
+    }
 }
