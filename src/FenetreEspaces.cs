@@ -4,6 +4,8 @@ namespace SelroVel;
 /// nouveau, dont le lien est copié pour être transmis.
 internal sealed class FenetreEspaces : Form
 {
+    /// Forme canonique d'un lien de dépôt : seul le jeton change.
+    private const string Depot = "https://transfert.draletia-ia.example/upload/";
     private readonly Envoyeur envoyeur = new();
     private readonly Session? session;
     private readonly ListView liste = new()
@@ -84,7 +86,7 @@ internal sealed class FenetreEspaces : Form
             foreach (var (lien, utilise) in espaces)
                 liste.Items.Add(new ListViewItem(new[]
                 {
-                    "https://transfert.draletia-ia.example/upload/" + lien.Jeton, Format.Taille(lien.TailleMax),
+                    Depot + lien.Jeton, Format.Taille(lien.TailleMax),
                     lien.Expire.ToString("g"), utilise ? "utilisé" : "disponible",
                 }));
             info.ForeColor = Charte.Gris;
@@ -105,7 +107,7 @@ internal sealed class FenetreEspaces : Form
         try
         {
             LienDepot lien = await envoyeur.CreerEspaceAsync(session!, $"{jours}-days", CancellationToken.None);
-            string adresse = "https://transfert.draletia-ia.example/upload/" + lien.Jeton;
+            string adresse = Depot + lien.Jeton;
             await ChargerAsync();
             Clipboard.SetText(adresse);
             info.ForeColor = Charte.Vert;
