@@ -162,6 +162,8 @@ public sealed class FenetrePrincipale : Form
         lienMode.LinkColor = Charte.Bleu;
         lienMode.LinkClicked += (_, _) => { modeDepot = !modeDepot; AppliquerMode(); };
         Controls.Add(lienMode);
+        // Above aideCompte, whose row it shares in drop mode.
+        lienMode.BringToFront();
         // Shares its spot with btConnexion and infoCompte. AppliquerMode shows only one set at a
         // time, depending on modeDepot.
         champLien.SetBounds(46, 176, 616, 30);
@@ -621,6 +623,8 @@ public sealed class FenetrePrincipale : Form
             if (modeDepot)
             {
                 champLien.Text = "";
+                // No check of the emptied field may run later and erase the hint below.
+                minuterieLien.Stop();
                 lienValide = null;
                 infoLien.ForeColor = Charte.GrisClair;
                 infoLien.Text = "Ce lien de dépôt a servi. Pour un autre envoi, créez-en un nouveau.";

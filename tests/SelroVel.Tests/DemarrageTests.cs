@@ -15,7 +15,10 @@ public class DemarrageTests
         {
             using var f = new FenetrePrincipale(lien);
             Assert.Equal(lien, Banc.Champ<TextBox>(f, "champLien").Text);
-            Assert.Equal("Utiliser mon compte", Banc.Champ<LinkLabel>(f, "lienMode").Text);
+            var lienMode = Banc.Champ<LinkLabel>(f, "lienMode");
+            Assert.Equal("Utiliser mon compte", lienMode.Text);
+            // Le lien reste visible au-dessus de l'aide, sur la même ligne.
+            Assert.True(f.Controls.GetChildIndex(lienMode) < f.Controls.GetChildIndex(Banc.Champ<Label>(f, "aideCompte")));
         });
     }
 

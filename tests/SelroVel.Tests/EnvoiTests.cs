@@ -1,5 +1,6 @@
 using System.IO;
 using System.IO.Compression;
+using System.Reflection;
 using System.Text.RegularExpressions;
 
 namespace SelroVel.Tests;
@@ -44,22 +45,30 @@ public class EnvoiTests
     {
         LienDepot cree = await envoyeur.CreerEspaceAsync(Banc.Connecter(), "7-days", default);
         string adresse = "https://transfert.draletia-ia.example/upload/" + cree.Jeton;
-        LienDepot? valable = await envoyeur.VerifierAsync(Envoyeur.JetonDe(adresse)!, default);
-        Assert.Equal(Draletia.Portail.TailleMaxDepot, valable!.TailleMax);
-
-        await envoyeur.EnvoyerAsync(valable, [Banc.Plans()], "", Rien, journal, default);
-
-        await Assert.ThrowsAsync<ErreurEnvoi>(() => envoyeur.EnvoyerAsync(valable, [Banc.Plans()], "", Rien, journal, default));
-        // La fenêtre dit d'un lien servi, puis d'un lien d'une autre forme, qu'ils ne valent rien.
+        LienDepot valable = (await envoyeur.VerifierAsync(Envoyeur.JetonDe(adresse)!, default))!;
+        Assert.Equal(Draletia.Portail.TailleMaxDepot, valable.TailleMax);
+        // Envoi par la fenêtre avec le lien ; l'avis du lien servi reste sous le champ vidé.
         Banc.Ui(() =>
         {
             using var f = new FenetrePrincipale(adresse);
             f.Show();
             var info = Banc.Champ<Label>(f, "infoLien");
+            Banc.Attendre(() => info.Text.StartsWith("✓ Lien valable"));
+            typeof(FenetrePrincipale).GetMethod("Choisir", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(f, [new List<string> { Banc.Plans() }]);
+            Banc.Attendre(() => Banc.Champ<Button>(f, "btEnvoyer").Enabled);
+            Banc.Champ<Button>(f, "btEnvoyer").PerformClick();
+            Banc.Attendre(() => Banc.Champ<Label>(f, "etape").Text == "C'est envoyé !");
+            var fin = DateTime.Now.AddSeconds(1);
+            Banc.Attendre(() => DateTime.Now > fin);
+            Assert.Equal("Ce lien de dépôt a servi. Pour un autre envoi, créez-en un nouveau.", info.Text);
+            // La fenêtre dit d'un lien servi, puis d'un lien d'une autre forme, qu'ils ne valent rien.
+            Banc.Champ<TextBox>(f, "champLien").Text = adresse;
             Banc.Attendre(() => info.Text.StartsWith("Ce lien de dépôt n'est plus valable"));
             Banc.Champ<TextBox>(f, "champLien").Text = "https://ailleurs.example/upload/" + cree.Jeton;
             Banc.Attendre(() => info.Text.StartsWith("Ce n'est pas un lien de dépôt SelroVel"));
         });
+        await Assert.ThrowsAsync<ErreurEnvoi>(() => envoyeur.EnvoyerAsync(valable, [Banc.Plans()], "", Rien, journal, default));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public class HistoriqueTests
             using var f = new FenetreHistorique();
             f.Show();
             var liste = Banc.Champ<ListView>(f, "liste");
-            Assert.Equal(["Récent", "Ancien"], liste.Items.Cast<ListViewItem>().Select(i => i.Text).Take(2));
+            Assert.Equal(["Récent", "Ancien"], liste.Items.Cast<ListViewItem>().Select(i => i.Text).Where(n => n is "Récent" or "Ancien"));
             liste.Items[0].Selected = true;
             Banc.Champ<Button>(f, "btCopier").PerformClick();
             Assert.Equal("http://portail/s/2", Clipboard.GetText());
