@@ -82,6 +82,11 @@ internal static class Banc
     public static T Champ<T>(object objet, string nom) =>
         (T)objet.GetType().GetField(nom, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(objet)!;
 
+    /// Comme un dossier ou des fichiers choisis dans la fenêtre.
+    public static void Choisir(FenetrePrincipale f, string chemin) =>
+        typeof(FenetrePrincipale).GetMethod("Choisir", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(f, [new List<string> { chemin }]);
+
     /// La progression relevée sur le fil de l'envoi, sans délai.
     public sealed class Releve(Action<EtatEnvoi> action) : IProgress<EtatEnvoi>
     {

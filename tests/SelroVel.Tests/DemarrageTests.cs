@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 
 namespace SelroVel.Tests;
 
@@ -47,8 +46,7 @@ public class DemarrageTests
         Banc.Ui(() =>
         {
             using var f = new FenetrePrincipale(null);
-            typeof(FenetrePrincipale).GetMethod("Choisir", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(f, [new List<string> { plans }]);
+            Banc.Choisir(f, plans);
             var info = Banc.Champ<Label>(f, "infoSelection");
             Banc.Attendre(() => info.Text != "Comptage…");
             Assert.Equal("Plans  ·  3 fichier(s)  ·  900 o", info.Text);

@@ -1,6 +1,5 @@
 using System.IO;
 using System.IO.Compression;
-using System.Reflection;
 using System.Text.RegularExpressions;
 
 namespace SelroVel.Tests;
@@ -54,8 +53,7 @@ public class EnvoiTests
             f.Show();
             var info = Banc.Champ<Label>(f, "infoLien");
             Banc.Attendre(() => info.Text.StartsWith("✓ Lien valable"));
-            typeof(FenetrePrincipale).GetMethod("Choisir", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(f, [new List<string> { Banc.Plans() }]);
+            Banc.Choisir(f, Banc.Plans());
             Banc.Attendre(() => Banc.Champ<Button>(f, "btEnvoyer").Enabled);
             Banc.Champ<Button>(f, "btEnvoyer").PerformClick();
             Banc.Attendre(() => Banc.Champ<Label>(f, "etape").Text == "C'est envoyé !");
