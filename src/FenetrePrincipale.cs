@@ -108,7 +108,7 @@ public sealed class FenetrePrincipale : Form
             LinkColor = Color.FromArgb(160, 200, 255), ActiveLinkColor = Color.White, BackColor = Charte.Nuit,
             Font = Charte.Police(9.5F, FontStyle.Bold)
         };
-        liens.LinkClicked += (_, _) => new FenetreHistorique().ShowDialog(this);
+        liens.LinkClicked += (_, _) => { using var f = new FenetreHistorique(); f.ShowDialog(this); };
         entete.Controls.Add(liens);
         var liensEspaces = new LinkLabel
         {
@@ -288,7 +288,7 @@ public sealed class FenetrePrincipale : Form
         btTeams.Click += (_, _) => Ouvrir("https://teams.microsoft.com/share?href="
             + Uri.EscapeDataString(champResultat.Text) + "&msgText=" + Uri.EscapeDataString(MessagePartage()) + "&preview=true");
         btWhatsApp.Click += (_, _) => Ouvrir("https://wa.me/?text=" + Uri.EscapeDataString(MessagePartage() + " " + champResultat.Text));
-        btQr.Click += (_, _) => new FenetreQr(champResultat.Text).ShowDialog(this);
+        btQr.Click += (_, _) => { using var f = new FenetreQr(champResultat.Text); f.ShowDialog(this); };
         panneauResultat.Controls.AddRange(new Control[] { titreResultat, champResultat, btCopier, btCourriel, btTeams, btWhatsApp, btQr, btOuvrir });
         BoutonSombre(btRetour, "Annuler", false);
         btRetour.SetBounds(260, 576, 180, 36);

@@ -21,10 +21,13 @@ internal sealed class FenetreQr : Form
         using var generateur = new QRCodeGenerator();
         using QRCodeData donnees = generateur.CreateQrCode(lien, QRCodeGenerator.ECCLevel.Q);
         using var code = new QRCode(donnees);
+        // La PictureBox ne libère pas son image : elle part avec la fenêtre.
+        var image = code.GetGraphic(10);
+        Disposed += (_, _) => image.Dispose();
         Controls.Add(new PictureBox
         {
             Bounds = new Rectangle(20, 20, 340, 340),
-            Image = code.GetGraphic(10),
+            Image = image,
             SizeMode = PictureBoxSizeMode.Zoom,
         });
         Controls.Add(new Label
