@@ -13,7 +13,7 @@ namespace SelroVel;
 
 public sealed class FenetrePrincipale : Form
 {
-    private static readonly Color Nuit2 = Color.FromArgb(8, 14, 32);
+    private static readonly Color FondSombre = Color.FromArgb(8, 14, 32);
     private readonly Envoyeur envoyeur = new();
     private LienDepot? lienValide;
 
@@ -102,22 +102,22 @@ public sealed class FenetrePrincipale : Form
             using var pinceau = new LinearGradientBrush(barre, Charte.Bleu, Charte.Cyan, 0F);
             g.FillRectangle(pinceau, barre);
         };
-        var liens = new LinkLabel
+        var lienHistorique = new LinkLabel
         {
             Text = "Historique", AutoSize = true, Location = new Point(608, 12),
             LinkColor = Color.FromArgb(160, 200, 255), ActiveLinkColor = Color.White, BackColor = Charte.Nuit,
             Font = Charte.Police(9.5F, FontStyle.Bold)
         };
-        liens.LinkClicked += (_, _) => { using var f = new FenetreHistorique(); f.ShowDialog(this); };
-        entete.Controls.Add(liens);
-        var liensEspaces = new LinkLabel
+        lienHistorique.LinkClicked += (_, _) => { using var f = new FenetreHistorique(); f.ShowDialog(this); };
+        entete.Controls.Add(lienHistorique);
+        var lienEspaces = new LinkLabel
         {
             Text = "Mes espaces", AutoSize = true, Location = new Point(510, 12),
             LinkColor = Color.FromArgb(160, 200, 255), ActiveLinkColor = Color.White, BackColor = Charte.Nuit,
             Font = Charte.Police(9.5F, FontStyle.Bold)
         };
-        liensEspaces.LinkClicked += (_, _) => OuvrirEspaces();
-        entete.Controls.Add(liensEspaces);
+        lienEspaces.LinkClicked += (_, _) => OuvrirEspaces();
+        entete.Controls.Add(lienEspaces);
         Controls.Add(entete);
 
         // ---------- 1 · Compte Microsoft 365 ----------
@@ -242,22 +242,22 @@ public sealed class FenetrePrincipale : Form
 
         // ---------- Vue d'envoi et de résultat ----------
         vueEnvoi.SetBounds(0, 108, 700, 620);
-        vueEnvoi.BackColor = Nuit2;
+        vueEnvoi.BackColor = FondSombre;
         vueEnvoi.Visible = false;
         anim.SetBounds(0, 0, 700, 400);
-        anim.BackColor = Nuit2;
+        anim.BackColor = FondSombre;
         etape.SetBounds(30, 396, 640, 30);
         etape.Font = Charte.Police(14F, FontStyle.Bold);
         etape.ForeColor = Color.White;
         etape.TextAlign = ContentAlignment.MiddleCenter;
-        etape.BackColor = Nuit2;
+        etape.BackColor = FondSombre;
         detail.SetBounds(30, 426, 640, 40);
         detail.Font = Charte.Police(10F);
         detail.ForeColor = Color.FromArgb(170, 186, 225);
         detail.TextAlign = ContentAlignment.TopCenter;
-        detail.BackColor = Nuit2;
+        detail.BackColor = FondSombre;
         panneauResultat.SetBounds(50, 458, 600, 112);
-        panneauResultat.BackColor = Nuit2;
+        panneauResultat.BackColor = FondSombre;
         panneauResultat.Visible = false;
         titreResultat.SetBounds(0, 0, 600, 22);
         titreResultat.Font = Charte.Police(10F, FontStyle.Bold);
@@ -266,7 +266,7 @@ public sealed class FenetrePrincipale : Form
         titreResultat.Text = "Voici le lien à transmettre à votre destinataire :";
         champResultat.SetBounds(0, 26, 600, 38);
         champResultat.Font = Charte.Police(12F, FontStyle.Bold);
-        champResultat.BackColor = Nuit2;
+        champResultat.BackColor = FondSombre;
         champResultat.Click += (_, _) => { Clipboard.SetText(champResultat.Text); btCopier.Text = "Copié ✓"; };
 
         (Button b, string t)[] lesBoutons =
@@ -749,8 +749,8 @@ public sealed class FenetrePrincipale : Form
     private void AmbianceSombre(bool sombre)
     {
         // The form and footer switch together, so the footer matches the dark send view.
-        BackColor = sombre ? Nuit2 : Charte.Fond;
-        pied.BackColor = sombre ? Nuit2 : Charte.Fond;
+        BackColor = sombre ? FondSombre : Charte.Fond;
+        pied.BackColor = sombre ? FondSombre : Charte.Fond;
         pied.ForeColor = sombre ? Color.FromArgb(90, 105, 145) : Charte.GrisClair;
     }
 
