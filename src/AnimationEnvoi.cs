@@ -365,10 +365,10 @@ internal sealed class VueAnimation : System.Windows.FrameworkElement
         dc.DrawRectangle(B(Fond), null, new System.Windows.Rect(0, 0, L, H));
 
         var (cx, cy, r) = Geo();
-        var Termine = Phase == PhaseAnimation.Termine;
-        var Err = Phase == PhaseAnimation.Erreur;
-        var m = Err ? Rouge : Termine ? Vert : Bleu;
-        var m2 = Err ? Orange : Termine ? Cyan : Violet;
+        var termine = Phase == PhaseAnimation.Termine;
+        var erreur = Phase == PhaseAnimation.Erreur;
+        var m = erreur ? Rouge : termine ? Vert : Bleu;
+        var m2 = erreur ? Orange : termine ? Cyan : Violet;
 
         var centre = new System.Windows.Point(cx, cy);
 
@@ -490,10 +490,9 @@ internal sealed class VueAnimation : System.Windows.FrameworkElement
             // Phase goutte : orientée dans le sens du vol, elle grandit.
             if (w > 0)
             {
-                var tg2 = Tangente(g.A, g.B, g.D, g.C, k);
                 // The drop's round end points along +y, so rotating by heading - 90° puts the
                 // round end in front and the tip behind.
-                var cap = Math.Atan2(tg2.Y, tg2.X) * 180 / Math.PI - 90;
+                var cap = Math.Atan2(tg.Y, tg.X) * 180 / Math.PI - 90;
                 dc.PushTransform(new System.Windows.Media.TranslateTransform(pos.X, pos.Y));
                 dc.PushTransform(new System.Windows.Media.RotateTransform(cap));
                 dc.PushTransform(new System.Windows.Media.ScaleTransform(w, w));
@@ -519,7 +518,7 @@ internal sealed class VueAnimation : System.Windows.FrameworkElement
         }
 
         // État principal.
-        if (Termine)
+        if (termine)
         {
             // Sceau de validation : des ondes, des étincelles et une coche qui se
             // dessine en deux temps (descente puis remontée).
@@ -574,7 +573,7 @@ internal sealed class VueAnimation : System.Windows.FrameworkElement
             // A dark translucent copy is drawn 2 px right and 3 px down as a shadow. The same text
             // is then recoloured white and drawn on top.
             var pc = new System.Windows.Media.FormattedText(
-                Phase == PhaseAnimation.Preparation ? "…" : Err ? "!" : $"{Math.Floor(affiche * 100):0}%",
+                Phase == PhaseAnimation.Preparation ? "…" : erreur ? "!" : $"{Math.Floor(affiche * 100):0}%",
                 System.Globalization.CultureInfo.GetCultureInfo("fr-FR"),
                 System.Windows.FlowDirection.LeftToRight,
                 new System.Windows.Media.Typeface(new System.Windows.Media.FontFamily("Segoe UI"), System.Windows.FontStyles.Normal, System.Windows.FontWeights.Bold, System.Windows.FontStretches.Normal),
