@@ -30,7 +30,7 @@ public sealed class Envoyeur
         using var reponse = await Http.GetAsync("/api/uploadLinks/" + Uri.EscapeDataString(jeton), ct);
         if (reponse.StatusCode == HttpStatusCode.NotFound) return null;
         using var doc = await LireAsync(reponse, ct);
-        return Lien(doc.RootElement, null);
+        return Lien(doc.RootElement);
     }
 
     /// La limite de taille du compte, en octets.
@@ -46,7 +46,7 @@ public sealed class Envoyeur
     {
         using var reponse = await AppelerAsync(session, () => new HttpRequestMessage(HttpMethod.Get, "/api/uploadLinks"), ct);
         using var doc = await LireAsync(reponse, ct);
-        return doc.RootElement.EnumerateArray().Select(e => (Lien(e, null), e.GetProperty("used").GetBoolean())).ToList();
+        return doc.RootElement.EnumerateArray().Select(e => (Lien(e), e.GetProperty("used").GetBoolean())).ToList();
     }
 
     /// Un nouveau lien de dépôt ; expiration vaut "7-days", "30-days" ou "90-days".
@@ -54,7 +54,7 @@ public sealed class Envoyeur
     {
         using var reponse = await AppelerAsync(session, () => Poster("/api/uploadLinks", new { expiration }), ct);
         using var doc = await LireAsync(reponse, ct);
-        return Lien(doc.RootElement, null);
+        return Lien(doc.RootElement);
     }
 
     /// Envoie les fichiers et dossiers choisis, avec le compte (lien.Session) ou avec un lien de
@@ -202,8 +202,8 @@ public sealed class Envoyeur
 
     private static StringContent Json(object corps) => new(JsonSerializer.Serialize(corps), Encoding.UTF8, "application/json");
 
-    private static LienDepot Lien(JsonElement e, Session? session) => new(e.GetProperty("token").GetString()!,
-        e.GetProperty("maxSize").GetInt64(), e.GetProperty("expiresAt").GetDateTimeOffset().LocalDateTime, session, null);
+    private static LienDepot Lien(JsonElement e) => new(e.GetProperty("token").GetString()!,
+        e.GetProperty("maxSize").GetInt64(), e.GetProperty("expiresAt").GetDateTimeOffset().LocalDateTime, null, null);
 
     /// Un refus du portail devient une ErreurEnvoi au message lisible.
     private static void Refuser(HttpResponseMessage reponse)
@@ -213,7 +213,7 @@ public sealed class Envoyeur
         {
             HttpStatusCode.Unauthorized => "Votre session a expiré : reconnectez-vous.",
             HttpStatusCode.NotFound => "Le portail ne connaît pas cet envoi ou ce lien de dépôt (expiré, déjà utilisé ou supprimé).",
-            (HttpStatusCode)413 => "La sélection dépasse la limite acceptée par le portail.",
+            HttpStatusCode.RequestEntityTooLarge => "La sélection dépasse la limite acceptée par le portail.",
             _ => $"Le portail a refusé l'envoi ({(int)reponse.StatusCode} {reponse.ReasonPhrase}).",
         });
     }
